@@ -1,0 +1,6 @@
+using ControlPc.Agent.Config;
+using Microsoft.Extensions.Hosting;
+
+namespace ControlPc.Agent.Core;
+
+public sealed record AgentWorkerOptions(bool DryRun);
