@@ -2,6 +2,15 @@ using System.Collections.Generic;
 
 namespace ControlPc.Agent.Config;
 
+/// <summary>Configuración del agente: la que lleva embebida su ejecutable (ConfigEmbebida).</summary>
+public sealed class AgentConfig
+{
+    /// <summary>URL base del servidor de actualizaciones; vacía = no se buscan versiones nuevas.</summary>
+    public string ServidorUrl { get; set; } = "";
+    public UsbConfig Usb { get; set; } = new();
+    public RecreativoConfig Recreativo { get; set; } = new();
+}
+
 public sealed class HorarioConfig
 {
     /// <summary>
@@ -46,6 +55,27 @@ public sealed class UsbConfig
     public bool Bloquear { get; set; } = true;
     /// <summary>Deniega todo el almacenamiento USB removible.</summary>
     public bool DenegarTodoRemovible { get; set; }
+}
+
+public sealed class RecreativoConfig
+{
+    public bool Activo { get; set; }
+    /// <summary>Legacy: un único recordatorio (HH:mm, 24h); solo se usa si Horarios está vacía.</summary>
+    public string Hora { get; set; } = "";
+    public string Mensaje { get; set; } = "";
+    /// <summary>Título del recordatorio legacy y de los recordatorios sin título propio.</summary>
+    public string Titulo { get; set; } = "Es hora de relajarse";
+    public List<RecordatorioRelax> Horarios { get; set; } = new();
+}
+
+public sealed class RecordatorioRelax
+{
+    /// <summary>Formato HH:mm (24h)</summary>
+    public string Hora { get; set; } = "";
+    public string Titulo { get; set; } = "";
+    public string Mensaje { get; set; } = "";
+    /// <summary>Segundos que la ventana bloquea el PC (0 = sin bloqueo; como mucho 600).</summary>
+    public int BloqueoSegundos { get; set; }
 }
 
 public sealed class FondoConfig
