@@ -18,6 +18,38 @@ public static class Actualizador
     public static bool HayNuevaVersion(string actual, string disponible) =>
         Version.TryParse(actual, out var va) && Version.TryParse(disponible, out var vd) && vd > va;
 
+    /// <summary>Versión de este agente, en el formato de tres partes de &lt;Version&gt; del proyecto.</summary>
+    public static string VersionActual => typeof(Actualizador).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+
+    /// <summary>
+    /// Pregunta al servidor por la versión publicada ({urlBase}/agent/version, JSON {"version":"x.y.z"})
+    /// y, si es más nueva que la propia, la instala (en simulación solo lo registra).
+    /// </summary>
+    public static void Comprobar(string urlBase, bool dryRun)
+    {
+        string disponible;
+        try
+        {
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+            string json = http.GetStringAsync(urlBase.TrimEnd('/') + "/agent/version").GetAwaiter().GetResult();
+            using var doc = JsonDocument.Parse(json);
+            disponible = doc.RootElement.GetProperty("version").GetString() ?? "";
+        }
+        catch (Exception ex)
+        {
+            Log.Error("No se pudo consultar la versión del servidor (se reintenta en una hora): " + ex.Message);
+            return;
+        }
+
+        if (!HayNuevaVersion(VersionActual, disponible)) return;
+        if (dryRun)
+        {
+            Log.Info($"[SIMULACIÓN] Instalaría el agente v{disponible} (actual v{VersionActual}).");
+            return;
+        }
+        Actualizar(urlBase, disponible);
+    }
+
     /// <summary>Descarga la versión nueva y lanza el actualizador externo. Devuelve true si se lanzó.</summary>
     public static bool Actualizar(string urlBase, string versionNueva)
     {
