@@ -58,7 +58,8 @@ public static class Actualizador
             string exeActual = Process.GetCurrentProcess().MainModule?.FileName ?? "";
             if (string.IsNullOrEmpty(exeActual)) { Log.Error("No se pudo determinar la ruta del ejecutable actual."); return false; }
 
-            string dirUpdate = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ControlPc", "update");
+            // Junto al ejecutable, donde un usuario estándar no puede cambiar lo que después corre como SYSTEM.
+            string dirUpdate = Path.Combine(AppContext.BaseDirectory, "update");
             Directory.CreateDirectory(dirUpdate);
             string nuevo = Path.Combine(dirUpdate, "ControlPcAgent.new.exe");
             string script = Path.Combine(dirUpdate, "update.cmd");

@@ -38,10 +38,9 @@ public static class RelaxPopup
     /// <summary>Genera un guion WinForms (una ventana por pantalla) y lo lanza en la sesión del usuario.</summary>
     private static bool LanzarVentanaGrande(string titulo, string mensaje, int bloqueoSegundos)
     {
-        // El guion va en un .ps1 propio para evitar problemas de comillas/escape en argumentos.
-        string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ControlPc");
-        try { Directory.CreateDirectory(dir); } catch { }
-        string script = Path.Combine(dir, "relax-popup.ps1");
+        // El guion va en un .ps1 propio para evitar problemas de comillas/escape en argumentos, junto al
+        // ejecutable, donde un usuario estándar no puede cambiarlo (también se ejecuta como SYSTEM).
+        string script = Path.Combine(AppContext.BaseDirectory, "relax-popup.ps1");
         File.WriteAllText(script, GuionPowerShell(titulo, mensaje, bloqueoSegundos), new UTF8Encoding(true));
         string args = $"-ExecutionPolicy Bypass -WindowStyle Hidden -NoProfile -File \"{script}\"";
 

@@ -32,7 +32,7 @@ public class ActualizadorTests
         servidor.Archivos[RutaExe] = grande;
         Assert.True(Actualizador.Actualizar(servidor.Url, "2.0.0"));
 
-        string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ControlPc", "update");
+        string dir = Path.Combine(AppContext.BaseDirectory, "update");
         string nuevo = Path.Combine(dir, "ControlPcAgent.new.exe");
         Assert.Equal(grande, File.ReadAllBytes(nuevo));
         string guion = File.ReadAllText(Path.Combine(dir, "update.cmd"));

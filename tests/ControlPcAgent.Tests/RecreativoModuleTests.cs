@@ -65,9 +65,13 @@ public class RecreativoModuleTests
     {
         var cfg = new RecreativoConfig { Activo = true, Hora = "08:00", Mensaje = "Descansa la vista" };
         var modulo = new RecreativoModule(cfg, dryRun: false);
+        string guion = Path.Combine(AppContext.BaseDirectory, "relax-popup.ps1");
+        File.Delete(guion);
 
         for (int n = 1; n <= 3; n++)
             Assert.Contains($"de las 08:00 (intento {n}/3)", Evaluar(modulo, Dia.AddHours(9).AddMinutes(n)));
         Assert.DoesNotContain("aviso de relax", Evaluar(modulo, Dia.AddHours(10)));
+        // El guion queda junto al agente.
+        Assert.Contains("$msg.Text = 'Descansa la vista'", File.ReadAllText(guion));
     }
 }
