@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using ControlPc.Agent.Core;
 
 namespace ControlPc.Agent.Modules;
@@ -78,7 +79,8 @@ public static class RelaxPopup
     /// </summary>
     private static string GuionPowerShell(string titulo, string mensaje, int bloqueoSegundos)
     {
-        string Esc(string s) => (s ?? "").Replace("\r", " ").Replace("\n", " ").Replace("'", "''");
+        // PowerShell también cierra una cadena con las comillas simples tipográficas (U+2018 a U+201B).
+        string Esc(string s) => Regex.Replace((s ?? "").Replace("\r", " ").Replace("\n", " "), "['\u2018-\u201B]", "$0$0");
         string t = Esc(titulo), m = Esc(mensaje);
         int seg = Math.Clamp(bloqueoSegundos, 0, 600);
 

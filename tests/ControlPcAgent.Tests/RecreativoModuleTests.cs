@@ -63,7 +63,7 @@ public class RecreativoModuleTests
     [Fact]
     public void SinSesionDeWindowsReintentaTresVecesYLuegoNoMas()
     {
-        var cfg = new RecreativoConfig { Activo = true, Hora = "08:00", Mensaje = "Descansa la vista" };
+        var cfg = new RecreativoConfig { Activo = true, Hora = "08:00", Mensaje = "Descansa la ‘vista’" };
         var modulo = new RecreativoModule(cfg, dryRun: false);
         string guion = Path.Combine(AppContext.BaseDirectory, "relax-popup.ps1");
         File.Delete(guion);
@@ -71,7 +71,7 @@ public class RecreativoModuleTests
         for (int n = 1; n <= 3; n++)
             Assert.Contains($"de las 08:00 (intento {n}/3)", Evaluar(modulo, Dia.AddHours(9).AddMinutes(n)));
         Assert.DoesNotContain("aviso de relax", Evaluar(modulo, Dia.AddHours(10)));
-        // El guion queda junto al agente.
-        Assert.Contains("$msg.Text = 'Descansa la vista'", File.ReadAllText(guion));
+        // El guion queda junto al agente, con las comillas tipográficas dobladas dentro de la cadena de PowerShell.
+        Assert.Contains("$msg.Text = 'Descansa la ‘‘vista’’'", File.ReadAllText(guion));
     }
 }
