@@ -78,9 +78,13 @@ public static class Actualizador
 
             // Se ejecuta con `schtasks`, NO con cmd.exe directo: así el .cmd se ejecuta como tarea
             // (proceso independiente y con la consola bien asignada).
-            Schtasks($"/create /tn \"{NombreTarea}\" /tr \"cmd /c \\\"{script}\\\"\" " +
-                     $"/sc once /st 00:00 /ru SYSTEM /rl HIGHEST /f");
-            Schtasks($"/run /tn \"{NombreTarea}\"");
+            if (!Schtasks($"/create /tn \"{NombreTarea}\" /tr \"cmd /c \\\"{script}\\\"\" " +
+                          $"/sc once /st 00:00 /ru SYSTEM /rl HIGHEST /f") ||
+                !Schtasks($"/run /tn \"{NombreTarea}\""))
+            {
+                Log.Error("No se pudo lanzar el actualizador (schtasks).");
+                return false;
+            }
             Log.Info("Actualizador (tarea programada) lanzado. El servicio se reiniciará con la versión nueva.");
             return true;
         }
@@ -105,15 +109,16 @@ public static class Actualizador
         $"del /q \"{nuevo}\" >nul 2>&1\r\n" +
         $"schtasks /delete /tn \"{NombreTarea}\" /f >nul 2>&1\r\n";
 
-    private static void Schtasks(string args)
+    /// <summary>True si schtasks terminó bien (código 0) dentro del plazo.</summary>
+    private static bool Schtasks(string args)
     {
         try
         {
             var psi = new ProcessStartInfo("schtasks.exe", args)
             { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             using var p = Process.Start(psi);
-            p?.WaitForExit(15000);
+            return p != null && p.WaitForExit(15000) && p.ExitCode == 0;
         }
-        catch (Exception ex) { Log.Error("Error en schtasks: " + ex.Message); }
+        catch (Exception ex) { Log.Error("Error en schtasks: " + ex.Message); return false; }
     }
 }

@@ -25,12 +25,13 @@ public class ActualizadorTests
     {
         using var servidor = new ServidorPrueba();
         servidor.Archivos[RutaExe] = new byte[999_999];
-        Assert.False(Actualizador.Actualizar(servidor.Url, "2.0.0"));
+        Assert.Contains("sospechosamente pequeña", Consola.Capturar(() => Assert.False(Actualizador.Actualizar(servidor.Url, "2.0.0"))));
 
         var grande = new byte[1_000_000];
         Random.Shared.NextBytes(grande);
         servidor.Archivos[RutaExe] = grande;
-        Assert.True(Actualizador.Actualizar(servidor.Url, "2.0.0"));
+        // Aquí no hay schtasks: la descarga y el guion quedan, pero la actualización no se da por lanzada.
+        Assert.Contains("No se pudo lanzar el actualizador", Consola.Capturar(() => Assert.False(Actualizador.Actualizar(servidor.Url, "2.0.0"))));
 
         string dir = Path.Combine(AppContext.BaseDirectory, "update");
         string nuevo = Path.Combine(dir, "ControlPcAgent.new.exe");
